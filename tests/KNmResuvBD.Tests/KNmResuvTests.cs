@@ -258,7 +258,9 @@ namespace KNmResuvBD.Tests
             object parametros = DBNull.Value;
             int registros;
             Assert.Equal(new object[] { new object[] { 1 } }, Leer(lectura, "CORTE", ref parametros, out registros));
+            Assert.Contains("El tiempo de inactividad ha sido superado", Assert.Throws<COMException>(() => Aplicar(escritura, "CORTE", new object[] { 2 })).Message);
             Assert.Equal(DBNull.Value, Aplicar(escritura, "CORTE", new object[] { 2 }));
+            Assert.Equal(new object[] { new object[] { 1 }, new object[] { 2 } }, Leer(lectura, "CORTE", ref parametros, out registros));
             object datosSalida;
             string error;
             Assert.Equal(0, sql.EjecutarSQL(new object[] { "SELECT 1" }, out datosSalida, out error));
